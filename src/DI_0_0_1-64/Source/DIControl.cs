@@ -297,7 +297,7 @@ namespace LANNOTRA
 
                 lbDIDeci.Text = string.Format("{0}", buffer);
                 for (int i = 0; i < gIO.module.diCh; i++)
-                    SetCorlor(lbDI[i], diVals[i]);
+                    SetColor(lbDI[i], diVals[i]);
             }
             else
             {
@@ -356,7 +356,7 @@ namespace LANNOTRA
                    
                     lbDIDeci.Text = string.Format("{0}", diVal);
                     for (int i = 0; i < gIO.module.diCh; i++)
-                        SetCorlor(lbDI[i], diVals[i]);
+                        SetColor(lbDI[i], diVals[i]);
                 }
             }
             return err;
@@ -402,7 +402,7 @@ namespace LANNOTRA
         }
 
         //------------------------------------------------------------------------------
-        private void SetCorlor(Label di, byte on)
+        private void SetColor(Label di, byte on)
         {
             if (on == 1)
             {

@@ -345,7 +345,7 @@ namespace LANNOTRA
                 err = AIProtocol.GetSimpleAI_AlarmStatus_DIO(gIO, ref debug, ref alarmMode, ref doVal, ref diVal);
                 if (err == 0)
                 {
-                    Protocol.toBinary((uint)(ushort)diVal, gIO.module.diCh, diVals);
+                    Protocol.toBinary((ushort)diVal, gIO.module.diCh, diVals);
                     
                     if (gIO.module.diCh <= 8)
                         lbDIHex.Text = string.Format("{0:X2}h", diVal);
@@ -377,9 +377,9 @@ namespace LANNOTRA
                     cmdDebug = new CmdDebug("SetDIReverseFlag");
                     cmdDebug.cmdType = 1;
                     if (ckDIReverse.Checked)
-                        err = DIOProtocol.SetDIReverseFlag(gIO, ref cmdDebug, (short)1);
+                        err = DIOProtocol.SetDIReverseFlag(gIO, ref cmdDebug, 1);
                     else
-                        err = DIOProtocol.SetDIReverseFlag(gIO, ref cmdDebug, (short)0);
+                        err = DIOProtocol.SetDIReverseFlag(gIO, ref cmdDebug, 0);
 
                     //20171019
                     if (err == 0)

@@ -295,7 +295,6 @@ namespace LANNOTRA
                 //16 DI, Hex @ 2018_11_07
                 lbDIDeci.Text = string.Format("{0}", buffer);
 
-                lbDIDeci.Text = string.Format("{0}", buffer);
                 for (int i = 0; i < gIO.module.diCh; i++)
                     SetColor(lbDI[i], diVals[i]);
             }

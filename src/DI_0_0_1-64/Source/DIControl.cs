@@ -160,7 +160,7 @@ namespace LANNOTRA
             try
             {
                 int diL = 127, diT = 10, statusL = 20, controlW = 60;
-                int space = 15, objH = 18, objVS = 25, objVS_ET7051 = 50;
+                int space = 15, objH = 18, objVS = 25;
 
                 //=======================================
                 //18_06_05, 有pDO設定的模組, Active pDO的功能

@@ -235,7 +235,7 @@ namespace LANNOTRA
                         lbDI[i].Text = "CH:" + string.Format("{0:D2}", i);
                         lbDI[i].ForeColor = Color.White;
                         lbDI[i].BackColor = offColor;
-                        lbDI[i].Location = new System.Drawing.Point(20 + i % 8 * (lbDI[i].Width + space), lbDIBitStatus.Top + lbDIBitStatus.Height + 10 + i / 8 * objVS);
+                        lbDI[i].Location = new System.Drawing.Point(statusL + i % 8 * (lbDI[i].Width + space), lbDIBitStatus.Top + lbDIBitStatus.Height + 10 + i / 8 * objVS);
 
                         this.Controls.Add(this.lbDI[i]);
                     }

@@ -1,5 +1,5 @@
 // Stands in for an I/O module (a device): a small Modbus TCP server on 127.0.0.1
-// for one module with diCh DI channels, answering 02, 03 and 06 as DESIGN.md maps them.
+// for one module with diCh DI channels: 02 reads the channels, 03 registers 0..3, 06 writes registers 0..2.
 // Usage: IOModule PORT DI_CHANNELS (port 0 = any free one); then type "di N", "do N" or "alarm N".
 using System;
 using System.Net;
